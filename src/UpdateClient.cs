@@ -845,7 +845,6 @@ namespace BrariVia.Update
                 }
                 MemoryStream ms = new System.IO.MemoryStream(bData);
                 GZipInputStream gzipInput = new GZipInputStream(ms);
-                gzipInput.FixOldFormat = true;
                 int size;
                 byte[] data = new byte[8192];
                 try
