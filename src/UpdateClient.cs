@@ -476,6 +476,7 @@ namespace BrariVia.Update
                 {
                     l = myResponse.ContentLength;
                 }
+                myResponse.Close();
                 System.Net.WebClient wc = new WebClient();
                 Stream st = wc.OpenRead(Url);
                 FileStream fs = File.OpenWrite(dest);
@@ -987,7 +988,7 @@ namespace BrariVia.Update
                     object[] parameters = new object[1];
                     if (_run.Parameter != "")
                     {
-                        parameters[0] = _run.Parameter;
+                        parameters[0] = new string[] { _run.Parameter };
                     }
                     else
                     {
@@ -1077,6 +1078,8 @@ namespace BrariVia.Update
         private bool TransferFile(string strApp, string strCust, string strDBPacked)
         {
 
+            // registered before the proxy type is first used, or no later Check reports its progress
+            RegisterSOAP.RegisterSoapExtension(typeof(ProgressExtension), 1, PriorityGroup.Low);
             UpService upserv = new UpService();
             upserv.Url = _UpdateUrl + "/Main.asmx";
             upserv.CookieContainer = new System.Net.CookieContainer();
