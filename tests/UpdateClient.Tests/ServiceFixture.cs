@@ -1,8 +1,11 @@
 using System;
+using System.CodeDom.Compiler;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using BrariVia.Update.Stubs;
+using Microsoft.CSharp;
+using Xunit;
 
 namespace BrariVia.Update.Tests
 {
@@ -31,6 +34,27 @@ namespace BrariVia.Update.Tests
             string dir = Path.Combine(Root, name);
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>
+        /// Writes a small program that waits a moment, then appends its file
+        /// name and arguments as a line to log.txt beside it.
+        /// </summary>
+        public void WriteProgram(string dir, string name)
+        {
+            string program = Path.Combine(Root, "program.exe");
+            if (!File.Exists(program))
+            {
+                CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(
+                    new CompilerParameters { GenerateExecutable = true, OutputAssembly = program },
+                    "using System.IO; class Program { static void Main(string[] args) { args = args ?? new string[0];"
+                    + " System.Threading.Thread.Sleep(300);"
+                    + " string exe = typeof(Program).Assembly.Location;"
+                    + " File.AppendAllText(Path.Combine(Path.GetDirectoryName(exe), \"log.txt\"), (Path.GetFileName(exe) + \" \" + string.Join(\" \", args)).Trim() + \"\\n\"); } }");
+                Assert.Empty(results.Errors);
+            }
+            Directory.CreateDirectory(dir);
+            File.Copy(program, Path.Combine(dir, name));
         }
 
         public static void Write(string dir, string name, string text, DateTime lastWriteTime)
