@@ -112,6 +112,7 @@ namespace BrariVia.Update.Tests
                 finally
                 {
                     instance.Kill();
+                    instance.WaitForExit();
                 }
             }
         }
