@@ -20,7 +20,7 @@ namespace BrariVia.de.dalmemex.soap
         public ProgressDelegate progressDelegate;
 
         /// <summary>Length of the last answer as the server announced it, -1 if unknown.</summary>
-        public long ResponseLength = -1;
+        internal long ResponseLength = -1;
 
         protected override WebResponse GetWebResponse(WebRequest request)
         {
