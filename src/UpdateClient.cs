@@ -313,7 +313,7 @@ namespace BrariVia.Update
             {
                 foreach (string toIgnorePatch in ignoredPatches)
                 {
-                    for (int j = 0; j < cUp.Plugin.Length; j++)
+                    for (int j = 0; cUp.Plugin != null && j < cUp.Plugin.Length; j++)
                     {
                         cPlugin plugin = cUp.Plugin[j];
                         if (plugin.Name == toIgnorePatch)
@@ -324,7 +324,7 @@ namespace BrariVia.Update
                             j--;
                         }
                     }
-                    for (int j = 0; j < cUp.Run.Length; j++)
+                    for (int j = 0; cUp.Run != null && j < cUp.Run.Length; j++)
                     {
                         cRun run = cUp.Run[j];
                         if (run.Name == toIgnorePatch)
@@ -479,7 +479,7 @@ namespace BrariVia.Update
                 myResponse.Close();
                 System.Net.WebClient wc = new WebClient();
                 Stream st = wc.OpenRead(Url);
-                FileStream fs = File.OpenWrite(dest);
+                FileStream fs = File.Create(dest);
                 int i = 0;
                 byte[] myData = new byte[8 * 255];
                 int size = 0;

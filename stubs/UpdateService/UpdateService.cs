@@ -179,9 +179,7 @@ namespace BrariVia.Update.Stubs
                 files.Add(entry);
             }
             update.Files = files.ToArray();
-            update.Plugin = update.Plugin ?? new cPlugin[0];
-            update.Run = update.Run ?? new cRun[0];
-            foreach (cPlugin plugin in update.Plugin)
+            foreach (cPlugin plugin in update.Plugin ?? new cPlugin[0])
             {
                 plugin.IsInstalled = plugin.IsInstalled ?? new cIsInstalled[0];
                 plugin.Run = plugin.Run ?? new cRun[0];

@@ -43,6 +43,8 @@ namespace BrariVia.Update.Tests
                 fixture.WriteProgram(Path.Combine(service, "plugins"), name);
             }
             fixture.WriteProgram(app, "pre.exe");
+            // an older, longer installer is overwritten whole
+            File.WriteAllBytes(Path.Combine(app, "b-setup.exe"), new byte[64 * 1024]);
             Environment.SetEnvironmentVariable("UPDATECLIENT_TESTS", fixture.Root);
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\UpdateClientTests"))
             {
@@ -55,7 +57,7 @@ namespace BrariVia.Update.Tests
                 + Plugin("C", "reg", @"HKEY_CURRENT_USER\Software\UpdateClientTests#{Version>3}", plugins + "c-setup.exe", "", "")
                 + Plugin("D", "file", @"%UPDATECLIENT_TESTS%\d.done", fixture.Url + "/cache/10/plugins/d-setup.exe", "", "")
                 + Plugin("E", "file", @"%UPDATECLIENT_TESTS%\e.done", plugins + "e-setup.exe", "", "")
-                + "</Plugin></cUpdate>");
+                + "</Plugin></cUpdate>"); // and no Run entries, which IgnoredPatches must take
             UpdateClient client = new UpdateClient(fixture.Url);
             // D comes through GetFile: the service has nothing at /cache for a plain GET
             client.DownloadLocations = new List<string> { fixture.Url + "/cache" };
@@ -65,6 +67,7 @@ namespace BrariVia.Update.Tests
 
             Assert.Equal(new[] { "pre.exe first", "a-setup.exe install-a", "b-setup.exe", "d-setup.exe" },
                 File.ReadAllLines(Path.Combine(app, "log.txt")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(service, "plugins", "b-setup.exe")), File.ReadAllBytes(Path.Combine(app, "b-setup.exe")));
             Assert.False(File.Exists(Path.Combine(app, "c-setup.exe")));
             Assert.False(File.Exists(Path.Combine(app, "e-setup.exe")));
         }
