@@ -1103,7 +1103,8 @@ namespace BrariVia.Update
                         {
                             try
                             {
-                                upserv.UploadData(i++, _Buffer);
+                                upserv.UploadData(i, _Buffer);
+                                i++;
                                 if (OnUploadFile != null)
                                 {
                                     dBytesLength = FileReader.BaseStream.Position * 100;

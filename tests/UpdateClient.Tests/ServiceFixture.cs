@@ -18,14 +18,20 @@ namespace BrariVia.Update.Tests
 
         public ServiceFixture()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             Directory.CreateDirectory(Root);
             service = new UpdateService(Root, port);
             service.Start();
             Url = "http://127.0.0.1:" + port;
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         /// <summary>A fresh empty folder below the fixture's.</summary>
