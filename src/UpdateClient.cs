@@ -1019,8 +1019,14 @@ namespace BrariVia.Update
         {
             bool Result = false;
             string strDBPacked = PackFile(strFiels, ShadowCopy);
-            Result = TransferFile(strAppId, CustId, strDBPacked);
-            File.Delete(strDBPacked);
+            try
+            {
+                Result = TransferFile(strAppId, CustId, strDBPacked);
+            }
+            finally
+            {
+                File.Delete(strDBPacked);
+            }
             return Result;
         }
         /// <summary>
