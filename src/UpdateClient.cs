@@ -994,7 +994,7 @@ namespace BrariVia.Update
                     {
                         parameters[0] = null;
                     }
-                    assembly.EntryPoint.Invoke(assembly.EntryPoint.GetType(), parameters);
+                    assembly.EntryPoint.Invoke(assembly.EntryPoint.GetType(), assembly.EntryPoint.GetParameters().Length == 0 ? null : parameters);
                 }
             }
             catch (Exception ex)

@@ -79,16 +79,17 @@ namespace BrariVia.Update.Tests
             string app = fixture.NewDir("app11");
             fixture.WriteProgram(service, "app.exe");
             fixture.WriteProgram(service, "lib.exe");
+            fixture.WriteProgram(service, "noargs.exe", false);
             File.WriteAllText(Path.Combine(service, "update.xml"), "<cUpdate xmlns='http://tempuri.org/'><Run>"
-                + Run("app.exe", "File", "-p") + Run("lib.exe", "Assembly", "in-process") + "</Run></cUpdate>");
+                + Run("lib.exe", "Assembly", "in-process") + Run("noargs.exe", "Assembly", "") + Run("app.exe", "File", "-p") + "</Run></cUpdate>");
             UpdateClient client = new UpdateClient(fixture.Url);
 
             Assert.True(client.Check(11, "", app, true, new[] { "extra", "args" }));
 
             string log = Path.Combine(app, "log.txt");
-            Assert.Equal(new[] { "lib.exe in-process" }, File.ReadAllLines(log));
-            for (int i = 0; i < 100 && File.ReadAllLines(log).Length < 2; i++) Thread.Sleep(100);
-            Assert.Equal(new[] { "lib.exe in-process", "app.exe -p extra args" }, File.ReadAllLines(log));
+            Assert.Equal(new[] { "lib.exe in-process", "noargs.exe" }, File.ReadAllLines(log));
+            for (int i = 0; i < 100 && File.ReadAllLines(log).Length < 3; i++) Thread.Sleep(100);
+            Assert.Equal(new[] { "lib.exe in-process", "noargs.exe", "app.exe -p extra args" }, File.ReadAllLines(log));
         }
 
         [Fact]

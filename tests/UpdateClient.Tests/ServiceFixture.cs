@@ -44,16 +44,17 @@ namespace BrariVia.Update.Tests
 
         /// <summary>
         /// Writes a small program that waits a moment, then appends its file
-        /// name and arguments as a line to log.txt beside it.
+        /// name and arguments as a line to log.txt beside it. Its Main takes the arguments, or none.
         /// </summary>
-        public void WriteProgram(string dir, string name)
+        public void WriteProgram(string dir, string name, bool takesArgs = true)
         {
-            string program = Path.Combine(Root, "program.exe");
+            string program = Path.Combine(Root, takesArgs ? "program.exe" : "program-noargs.exe");
             if (!File.Exists(program))
             {
                 CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(
                     new CompilerParameters { GenerateExecutable = true, OutputAssembly = program },
-                    "using System.IO; class Program { static void Main(string[] args) { args = args ?? new string[0];"
+                    "using System.IO; class Program { "
+                    + (takesArgs ? "static void Main(string[] args) { args = args ?? new string[0];" : "static void Main() { string[] args = new string[0];")
                     + " System.Threading.Thread.Sleep(300);"
                     + " string exe = typeof(Program).Assembly.Location;"
                     + " File.AppendAllText(Path.Combine(Path.GetDirectoryName(exe), \"log.txt\"), (Path.GetFileName(exe) + \" \" + string.Join(\" \", args)).Trim() + \"\\n\"); } }");
