@@ -837,7 +837,7 @@ namespace BrariVia.Update
                         }
                         catch
                         {
-                            if (MessageBox.Show("Die Datei " + FileName + " kann nicht aktualisiert werden.\r\nBitte beenden Sie die Anwendung.", "", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) != System.Windows.Forms.DialogResult.Retry)
+                            if (_bNoGui || MessageBox.Show("Die Datei " + FileName + " kann nicht aktualisiert werden.\r\nBitte beenden Sie die Anwendung.", "", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) != System.Windows.Forms.DialogResult.Retry)
                             {
                                 return 99;
                             }
