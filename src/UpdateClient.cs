@@ -263,7 +263,8 @@ namespace BrariVia.Update
             }
             if (this.cancelAction) return false;
 
-            _soapServ.Timeout = 60000;
+            if (!_UseSmallTimeOut)
+                _soapServ.Timeout = 60000;
 
             //Update Daten holen
             cUpdate cUp = _soapServ.GetUpdate(AppId, debug);
@@ -741,6 +742,7 @@ namespace BrariVia.Update
             Microsoft.Win32.RegistryKey rkAr = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wine");
             if (rkAr != null)
             {
+                rkAr.Close();
                 return dtWrite1.ToString() != dtWrite2.ToString();
             }
             return dtWrite1 != dtWrite2;
@@ -751,6 +753,7 @@ namespace BrariVia.Update
             Microsoft.Win32.RegistryKey rkAr = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wine");
             if (rkAr != null)
             {
+                rkAr.Close();
                 return File.GetCreationTime(FileName);
             }
             return File.GetLastWriteTime(FileName);
@@ -760,6 +763,7 @@ namespace BrariVia.Update
             Microsoft.Win32.RegistryKey rkAr = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wine");
             if (rkAr != null)
             {
+                rkAr.Close();
                 File.SetCreationTime(FileName, LastWriteTime);
                 File.SetLastWriteTime(FileName, LastWriteTime);
             }
@@ -858,12 +862,17 @@ namespace BrariVia.Update
                 }
                 catch { }
                 System.IO.FileStream fs = File.OpenWrite(FileName);
-                while ((size = gzipInput.Read(data, 0, data.Length)) != 0)
+                try
                 {
-                    fs.Write(data, 0, size);
+                    while ((size = gzipInput.Read(data, 0, data.Length)) != 0)
+                    {
+                        fs.Write(data, 0, size);
+                    }
                 }
-
-                fs.Close();
+                finally
+                {
+                    fs.Close();
+                }
 
                 gzipInput.Close();
                 SetFileLastWriteTime(FileName, LastWriteTime);
