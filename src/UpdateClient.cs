@@ -287,6 +287,7 @@ namespace BrariVia.Update
             }
             CheckFile(cUp, AppId, debug, SourceDir);
             System.Net.WebRequest.DefaultWebProxy = webProxy; //Da Der SOAP Service die standart einstellungen überschreibt
+            if (this.cancelAction) return false;
 
             if (StartApp && cUp.Run != null)
             {

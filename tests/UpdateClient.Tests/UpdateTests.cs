@@ -102,6 +102,12 @@ namespace BrariVia.Update.Tests
 
             Assert.True(client.CanceledAction);
             Assert.False(File.Exists(Path.Combine(app, "a.txt")));
+
+            // canceled while the files are fetched
+            client = new UpdateClient(fixture.Url);
+            client.OnDownload += (sender, max, pos) => client.CancelAction();
+            Assert.False(client.Check(3, "", app, false));
+            Assert.False(File.Exists(Path.Combine(app, "a.txt")));
         }
     }
 }
