@@ -22,7 +22,7 @@ namespace BrariVia.Update
         /// <summary>
         /// ShowWindow flags: Activates and displays the window. If the window is minimized or maximized, the system restores it to its original size and position.
         /// </summary>
-        private const int WS_SHOWNORMAL = 1;
+        private const int SW_SHOWNORMAL = 1;
 
         public delegate void DebugInfo(object sender, string DebugMessage);
         public delegate void EventDownload(object sender, int Max, int Pos);
@@ -180,7 +180,7 @@ namespace BrariVia.Update
         /// <param name="instance"></param>
         public static void HandleRunningInstance(Process instance)
         {
-            ShowWindowAsync(instance.MainWindowHandle, WS_SHOWNORMAL);
+            ShowWindowAsync(instance.MainWindowHandle, SW_SHOWNORMAL);
             SetForegroundWindow(instance.MainWindowHandle);
         }
         /// <summary>
