@@ -210,7 +210,6 @@ namespace BrariVia.Update
             {
                 soapSec _oSec = new soapSec();
                 _oSec.SetSecurety(Name, Description, Permission, Url);
-                _oSec = null;
             }
             catch
             {
@@ -472,7 +471,6 @@ namespace BrariVia.Update
                 if (String.IsNullOrEmpty(Url)) return;
                 WebRequest myRequest = WebRequest.Create(Url);
                 WebResponse myResponse = myRequest.GetResponse();
-                Stream ReadStream = myResponse.GetResponseStream();
                 long l = 100000000;
                 if (myResponse.ContentLength > 0)
                 {
@@ -487,7 +485,7 @@ namespace BrariVia.Update
                 int size = 0;
                 do
                 {
-                    size = st.Read(myData, 0, 8 * 255);
+                    size = st.Read(myData, 0, myData.Length);
                     fs.Write(myData, 0, size);
                     i += size;
                     this._OnDownload((int)l, i);
@@ -626,7 +624,6 @@ namespace BrariVia.Update
             string strLog = "MakePfad: From: " + Pfad + " To: ";
             System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("%(.*)%", System.Text.RegularExpressions.RegexOptions.Singleline);
             System.Text.RegularExpressions.Match matchP = regex.Match(Pfad);
-            string x = Environment.SpecialFolder.System.ToString();
             if (matchP.Success)
             {
                 string strV = matchP.Groups[1].Value;
@@ -782,8 +779,7 @@ namespace BrariVia.Update
             while (!bStatus && iCount < 2)
             {
                 if (this.cancelAction) return false;
-                byte[] bData = null;
-                bData = _soapServ.GetFile(AppId, DebugPfad, FileName);
+                byte[] bData = _soapServ.GetFile(AppId, DebugPfad, FileName);
                 if (this.cancelAction) return false;
                 switch (DecodeZipAndSave(bData, DestFile, LastWriteTime))
                 {
@@ -858,7 +854,7 @@ namespace BrariVia.Update
                     string dirName = Path.GetDirectoryName(FileName);
                     if (!Directory.Exists(dirName))
                     {
-                        DirectoryInfo di = Directory.CreateDirectory(dirName);
+                        Directory.CreateDirectory(dirName);
                     }
                 }
                 catch { }
@@ -890,8 +886,8 @@ namespace BrariVia.Update
         private string GetFileHash(string FileName)
         {
             FileStream fs = System.IO.File.OpenRead(FileName);
-            System.Security.Cryptography.MD5CryptoServiceProvider x = new System.Security.Cryptography.MD5CryptoServiceProvider();
-            byte[] hash = x.ComputeHash(fs);
+            System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+            byte[] hash = md5.ComputeHash(fs);
             fs.Close();
 
             return BitConverter.ToString(hash).Replace("-", "");
@@ -1072,7 +1068,7 @@ namespace BrariVia.Update
                 byte[] _Buffer;
                 do
                 {
-                    _Buffer = FileReader.ReadBytes((int)1024 * 100);
+                    _Buffer = FileReader.ReadBytes(1024 * 100);
                     if (_Buffer.Length > 0)
                     {
                         zipoutputstream.Write(_Buffer, 0, _Buffer.Length);
@@ -1111,7 +1107,7 @@ namespace BrariVia.Update
                 int i = 0;
                 do
                 {
-                    _Buffer = FileReader.ReadBytes((int)1024 * 100);
+                    _Buffer = FileReader.ReadBytes(1024 * 100);
                     Versuch = 10;
                     if (_Buffer.Length > 0)
                     {
