@@ -26,7 +26,7 @@ namespace BrariVia.Update
 
         public delegate void DebugInfo(object sender, string DebugMessage);
         public delegate void EventDownload(object sender, int Max, int Pos);
-        public delegate void EventDownloadFile(object sender, double persent, double totalSize);
+        public delegate void EventDownloadFile(object sender, double percent, double totalSize);
         public delegate void EventFinishFiles(object sender, int UpdatedFiles);
         public delegate void EventFinsih(object sender);
         public delegate void EventUpdate(object sender, string Message);
@@ -344,10 +344,10 @@ namespace BrariVia.Update
         {
             if (e.State.ToString() != "sending")
             {
-                double pp = e.ProcessedSize;
-                pp /= e.TotalSize;
-                pp *= 100;
-                this.ShowDownloadFile(pp, e.TotalSize);
+                double percent = e.ProcessedSize;
+                percent /= e.TotalSize;
+                percent *= 100;
+                this.ShowDownloadFile(percent, e.TotalSize);
             }
         }
 
@@ -471,24 +471,24 @@ namespace BrariVia.Update
                 if (String.IsNullOrEmpty(Url)) return;
                 WebRequest myRequest = WebRequest.Create(Url);
                 WebResponse myResponse = myRequest.GetResponse();
-                long l = 100000000;
+                long contentLength = 100000000;
                 if (myResponse.ContentLength > 0)
                 {
-                    l = myResponse.ContentLength;
+                    contentLength = myResponse.ContentLength;
                 }
                 myResponse.Close();
                 System.Net.WebClient wc = new WebClient();
                 Stream st = wc.OpenRead(Url);
                 FileStream fs = File.Create(dest);
-                int i = 0;
+                int received = 0;
                 byte[] myData = new byte[8 * 255];
                 int size = 0;
                 do
                 {
                     size = st.Read(myData, 0, myData.Length);
                     fs.Write(myData, 0, size);
-                    i += size;
-                    this._OnDownload((int)l, i);
+                    received += size;
+                    this._OnDownload((int)contentLength, received);
                 } while (size != 0);
                 st.Close();
                 fs.Close();
@@ -1021,10 +1021,10 @@ namespace BrariVia.Update
             return this.UploadFile(strAppId, CustId, strFiles, ShadowCopy);
         }
 
-        public bool UploadFile(string strAppId, string CustId, string[] strFiels, bool ShadowCopy)
+        public bool UploadFile(string strAppId, string CustId, string[] strFiles, bool ShadowCopy)
         {
             bool Result = false;
-            string strDBPacked = PackFile(strFiels, ShadowCopy);
+            string strDBPacked = PackFile(strFiles, ShadowCopy);
             try
             {
                 Result = TransferFile(strAppId, CustId, strDBPacked);
