@@ -1000,7 +1000,7 @@ namespace BrariVia.Update
                     {
                         parameters[0] = null;
                     }
-                    assembly.EntryPoint.Invoke(assembly.EntryPoint.GetType(), assembly.EntryPoint.GetParameters().Length == 0 ? null : parameters);
+                    assembly.EntryPoint.Invoke(null, assembly.EntryPoint.GetParameters().Length == 0 ? null : parameters);
                 }
             }
             catch (Exception ex)
