@@ -255,7 +255,7 @@ namespace BrariVia.Update
             _soapServ = new UpService();
             _soapServ.progressDelegate += new ProgressDelegate(ProgressUpdate);
             _soapServ.Url = _UpdateUrl;
-            _soapServ.CookieContainer = new System.Net.CookieContainer();
+            _soapServ.CookieContainer = new CookieContainer();
             if (_UseSmallTimeOut)
             {
                 _soapServ.Timeout = 15000;
@@ -285,7 +285,7 @@ namespace BrariVia.Update
                 _OnUpdate("get files");
             }
             CheckFile(cUp, AppId, debug, SourceDir);
-            System.Net.WebRequest.DefaultWebProxy = webProxy; //Da Der SOAP Service die standart einstellungen überschreibt
+            WebRequest.DefaultWebProxy = webProxy; //Da Der SOAP Service die standart einstellungen überschreibt
             if (this.cancelAction) return false;
 
             if (StartApp && cUp.Run != null)
@@ -477,7 +477,7 @@ namespace BrariVia.Update
                     contentLength = myResponse.ContentLength;
                 }
                 myResponse.Close();
-                System.Net.WebClient wc = new WebClient();
+                WebClient wc = new WebClient();
                 Stream st = wc.OpenRead(Url);
                 FileStream fs = File.Create(dest);
                 int received = 0;
@@ -576,27 +576,27 @@ namespace BrariVia.Update
                 {
                     if (!string.IsNullOrEmpty(strRule))
                     {
-                        if (System.Text.RegularExpressions.Regex.IsMatch(strRule, @"\#\{(\w+)>(\d+)}"))
+                        if (Regex.IsMatch(strRule, @"\#\{(\w+)>(\d+)}"))
                         {
-                            System.Text.RegularExpressions.Match matchReg = System.Text.RegularExpressions.Regex.Match(strRule, @"\#\{(\w+)>(\d+)}");
+                            Match matchReg = Regex.Match(strRule, @"\#\{(\w+)>(\d+)}");
                             if (matchReg.Success)
                             {
                                 long vInfo = GetLong(rkKey.GetValue(matchReg.Groups[1].Value, 0));
                                 return vInfo > GetLong(matchReg.Groups[2].Value);
                             }
                         }
-                        else if (System.Text.RegularExpressions.Regex.IsMatch(strRule, @"\#\{(\w+)<(\d+)}"))
+                        else if (Regex.IsMatch(strRule, @"\#\{(\w+)<(\d+)}"))
                         {
-                            System.Text.RegularExpressions.Match matchReg = System.Text.RegularExpressions.Regex.Match(strRule, @"\#\{(\w+)<(\d+)}");
+                            Match matchReg = Regex.Match(strRule, @"\#\{(\w+)<(\d+)}");
                             if (matchReg.Success)
                             {
                                 long vInfo = GetLong(rkKey.GetValue(matchReg.Groups[1].Value, 0));
                                 return vInfo < GetLong(matchReg.Groups[2].Value);
                             }
                         }
-                        else if (System.Text.RegularExpressions.Regex.IsMatch(strRule, @"\#\{(\w+)<>(\d+)}"))
+                        else if (Regex.IsMatch(strRule, @"\#\{(\w+)<>(\d+)}"))
                         {
-                            System.Text.RegularExpressions.Match matchReg = System.Text.RegularExpressions.Regex.Match(strRule, @"\#\{(\w+)<>(\d+)}");
+                            Match matchReg = Regex.Match(strRule, @"\#\{(\w+)<>(\d+)}");
                             if (matchReg.Success)
                             {
                                 long vInfo = GetLong(rkKey.GetValue(matchReg.Groups[1].Value, 0));
@@ -622,8 +622,8 @@ namespace BrariVia.Update
         private string MakePfad(string Pfad)
         {
             string strLog = "MakePfad: From: " + Pfad + " To: ";
-            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("%(.*)%", System.Text.RegularExpressions.RegexOptions.Singleline);
-            System.Text.RegularExpressions.Match matchP = regex.Match(Pfad);
+            Regex regex = new Regex("%(.*)%", RegexOptions.Singleline);
+            Match matchP = regex.Match(Pfad);
             if (matchP.Success)
             {
                 string strV = matchP.Groups[1].Value;
@@ -838,14 +838,14 @@ namespace BrariVia.Update
                         }
                         catch
                         {
-                            if (_bNoGui || MessageBox.Show("Die Datei " + FileName + " kann nicht aktualisiert werden.\r\nBitte beenden Sie die Anwendung.", "", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) != System.Windows.Forms.DialogResult.Retry)
+                            if (_bNoGui || MessageBox.Show("Die Datei " + FileName + " kann nicht aktualisiert werden.\r\nBitte beenden Sie die Anwendung.", "", MessageBoxButtons.RetryCancel, MessageBoxIcon.Warning) != DialogResult.Retry)
                             {
                                 return 99;
                             }
                         }
                     }
                 }
-                MemoryStream ms = new System.IO.MemoryStream(bData);
+                MemoryStream ms = new MemoryStream(bData);
                 GZipInputStream gzipInput = new GZipInputStream(ms);
                 int size;
                 byte[] data = new byte[8192];
@@ -858,7 +858,7 @@ namespace BrariVia.Update
                     }
                 }
                 catch { }
-                System.IO.FileStream fs = File.OpenWrite(FileName);
+                FileStream fs = File.OpenWrite(FileName);
                 try
                 {
                     while ((size = gzipInput.Read(data, 0, data.Length)) != 0)
@@ -885,7 +885,7 @@ namespace BrariVia.Update
         }
         private string GetFileHash(string FileName)
         {
-            FileStream fs = System.IO.File.OpenRead(FileName);
+            FileStream fs = File.OpenRead(FileName);
             System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
             byte[] hash = md5.ComputeHash(fs);
             fs.Close();
@@ -1094,7 +1094,7 @@ namespace BrariVia.Update
             RegisterSOAP.RegisterSoapExtension(typeof(ProgressExtension), 1, PriorityGroup.Low);
             UpService upserv = new UpService();
             upserv.Url = _UpdateUrl + "/Main.asmx";
-            upserv.CookieContainer = new System.Net.CookieContainer();
+            upserv.CookieContainer = new CookieContainer();
 
             upserv.UploadStart(strCust, strApp);
 
