@@ -342,7 +342,7 @@ namespace BrariVia.Update
 
         void ProgressUpdate(object sender, ProgressEventArgs e)
         {
-            if (e.State.ToString() != "sending")
+            if (e.State != ProgressState.sending)
             {
                 double percent = e.ProcessedSize;
                 percent /= e.TotalSize;
