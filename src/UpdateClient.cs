@@ -260,10 +260,11 @@ namespace BrariVia.Update
             {
                 _soapServ.Timeout = 15000;
             }
-            if (this.cancelAction) return false;
-
-            if (!_UseSmallTimeOut)
+            else
+            {
                 _soapServ.Timeout = 60000;
+            }
+            if (this.cancelAction) return false;
 
             //Update Daten holen
             cUpdate cUp = _soapServ.GetUpdate(AppId, debug);
